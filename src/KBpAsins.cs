@@ -34,27 +34,27 @@ namespace KBpAsinsBD
 
         /// <summary>
         /// Rebuilds the channel from the last endpoint values and replays the last login. Requires
-        /// Set_Appserver and ProgramLogin to have run before; a login result of 1 is treated as
-        /// failure and thrown with the server's error text.
+        /// Set_Appserver and ProgramLogin to have run before; a login result of 1, or a login that
+        /// does not reach the server, is treated as failure and thrown with its error text.
         /// </summary>
         private void InicializaServer()
         {
             Set_Appserver(g_valueA, g_valueB);
-            // ProgramLogin returns 0 on communication and timeout failures, so a login that fails
-            // to reach the server does not throw here and the retry that follows hits the channel
-            // again.
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            // ProgramLogin returns 0 with the integer 0 as data on communication and timeout
+            // failures, so that result is a failure here too.
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
         /// <summary>
-        /// Replaces the channel without closing the previous one; callers must log in again because
-        /// the service contract requires a session.
+        /// Aborts the previous channel and replaces it; callers must log in again because the
+        /// service contract requires a session.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
+            ((IClientChannel)com)?.Abort();
             g_valueA = valueA;
             g_valueB = valueB;
 
@@ -65,8 +65,10 @@ namespace KBpAsinsBD
         #region Implementation of IAppServer
 
         /// <summary>
-        /// Retries exactly once after reconnecting; a second communication failure in the retry is
-        /// not caught and escapes as a WCF exception rather than a COMException.
+        /// Retries exactly once after reconnecting from a communication failure; a second
+        /// communication failure in the retry is not caught and escapes as a WCF exception rather
+        /// than a COMException. A timeout is reported, not retried, since the server may already
+        /// have applied the changes.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -93,14 +95,9 @@ namespace KBpAsinsBD
                 else
                     return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                var result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                    return DBNull.Value;
-                else
-                    return result;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -521,8 +518,8 @@ namespace KBpAsinsBD
         }
 
         /// <summary>
-        /// Retries once after reconnecting, so a statement whose reply was lost may run twice on
-        /// the server.
+        /// Retries once after reconnecting from a communication failure, so a statement whose reply
+        /// was lost may run twice on the server; a timeout is reported, not retried.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -547,13 +544,9 @@ namespace KBpAsinsBD
                 pDataOUT = arrOut;
                 return vIntRetorno;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                var arrIN = (object[])pDataIN;
-                int vIntRetorno = com.EjecutarSQL(arrIN, out var arrOut, out pStError);
-                pDataOUT = arrOut;
-                return vIntRetorno;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -18,9 +18,17 @@ namespace KBpAsinsBD.Tests
     {
         public readonly string Port = FreePort();
         private readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
+        private readonly string writeReplyDelay;
         private Process process;
 
-        public AppServerFixture() => Start();
+        public AppServerFixture() : this("0") { }
+
+        /// <summary>A server whose replies to AS_ApplyUpdates and EjecutarSQL wait this many seconds.</summary>
+        internal AppServerFixture(string writeReplyDelay)
+        {
+            this.writeReplyDelay = writeReplyDelay;
+            Start();
+        }
 
         public static string FreePort()
         {
@@ -45,7 +53,7 @@ namespace KBpAsinsBD.Tests
         {
             var ready = new TaskCompletionSource();
             var exe = typeof(AppServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AppServer").Value;
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Port}") { RedirectStandardOutput = true });
+            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Port} {writeReplyDelay}") { RedirectStandardOutput = true });
             process.OutputDataReceived += (_, line) =>
             {
                 if (line.Data == null)

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KBpAsinsBD.Tests
@@ -14,16 +15,16 @@ namespace KBpAsinsBD.Tests
 
         public KBpAsinsTests(AppServerFixture server) => this.server = server;
 
-        private KBpAsins Connected()
+        private KBpAsins Connected(string port = null)
         {
             var client = new KBpAsins();
-            client.Set_Appserver("localhost", server.Port);
+            client.Set_Appserver("localhost", port ?? server.Port);
             return client;
         }
 
-        private KBpAsins LoggedIn()
+        private KBpAsins LoggedIn(string port = null)
         {
-            var client = Connected();
+            var client = Connected(port);
             Assert.Equal(0, client.ProgramLogin(new object[] { "ana", "secreto" }, out _, out _));
             return client;
         }
@@ -74,6 +75,22 @@ namespace KBpAsinsBD.Tests
             Assert.Equal(0, errors);
             client.AS_Execute("WRITES", "DELETE", ref commandParams, ref owner);
             Assert.Equal(new object[] { "p1" }, client.AS_GetParams("WRITES", ref owner));
+        }
+
+        [Fact]
+        public void TimedOutWrites_AreReported_NotSentAgain()
+        {
+            // The server applies each write and answers after the client's one-minute timeout.
+            using var slow = new AppServerFixture("65");
+            KBpAsins updates = LoggedIn(slow.Port), sql = LoggedIn(slow.Port), reader = LoggedIn(slow.Port);
+            object noParams = DBNull.Value;
+
+            var update = Task.Run(() => Assert.Throws<COMException>(() => updates.AS_ApplyUpdates("TIMEOUT", new object[] { new object[] { 4 } }, 0, out _, ref owner)));
+            var statement = Task.Run(() => Assert.Throws<COMException>(() => sql.EjecutarSQL(new object[] { "UPDATE t" }, out _, out _)));
+            Assert.StartsWith("System.TimeoutException", update.Result.Message);
+            Assert.StartsWith("System.TimeoutException", statement.Result.Message);
+            reader.AS_GetRecords("TIMEOUT", 0, out int count, 0, "", ref noParams, ref owner);
+            Assert.Equal(1, count);
         }
 
         [Fact]

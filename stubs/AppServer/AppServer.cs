@@ -1,6 +1,7 @@
 // Stand-in for the application server behind IKBpAsinsWCF, which can't be had here: a WCF
 // service on net.tcp://localhost:<port>/IKBpAsinsWCF (run with mono) that answers each call from
 // what it receives, keeps providers in memory and prints every call it gets.
+// Usage: mono AppServer.exe <port> [seconds each reply to AS_ApplyUpdates and EjecutarSQL waits]
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,7 @@ class AppServer : IKBpAsinsWCF
     class Provider { public List<object> Rows = new List<object>(); public object Params; }
 
     static readonly Dictionary<string, Provider> Providers = new Dictionary<string, Provider>();
+    static TimeSpan WriteReplyDelay;
     string user;
 
     static string Show(object value) =>
@@ -49,6 +51,7 @@ class AppServer : IKBpAsinsWCF
         var provider = Call("AS_ApplyUpdates", ProviderName, Delta);
         lock (Providers)
             provider.Rows.AddRange((object[])Delta ?? new object[0]);
+        Thread.Sleep(WriteReplyDelay);
         ErrorCount = 0;
         return null;
     }
@@ -145,6 +148,7 @@ class AppServer : IKBpAsinsWCF
         Call("EjecutarSQL", null, (object)pDataIN);
         pDataOUT = new object[] { user }.Concat(pDataIN ?? new object[0]).ToArray();
         pStError = "";
+        Thread.Sleep(WriteReplyDelay);
         return 0;
     }
 
@@ -178,6 +182,7 @@ class AppServer : IKBpAsinsWCF
 
     static void Main(string[] args)
     {
+        WriteReplyDelay = TimeSpan.FromSeconds(args.Length > 1 ? int.Parse(args[1]) : 0);
         var host = new ServiceHost(typeof(AppServer));
         var endpoint = host.AddServiceEndpoint(typeof(IKBpAsinsWCF), new NetTcpBinding(SecurityMode.None),
             "net.tcp://localhost:" + args[0] + "/IKBpAsinsWCF");
