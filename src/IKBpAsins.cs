@@ -11,7 +11,7 @@ namespace KBpAsinsBD
     [Guid("E1AEA8D5-40C6-41E9-A4AB-0D2B73E7E5B6")]
     public interface IKBpAsins
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

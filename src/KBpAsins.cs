@@ -30,7 +30,7 @@ namespace KBpAsinsBD
         /// repeat the login after a dropped connection.
         /// </summary>
         private object g_data_in, g_data_out;
-        private string g_Txterror, g_valueA, g_valueB;
+        private string g_Txterror, g_host, g_port;
 
         /// <summary>
         /// Rebuilds the channel from the last endpoint values and replays the last login. Requires
@@ -39,7 +39,7 @@ namespace KBpAsinsBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // ProgramLogin returns 0 with the integer 0 as data on communication and timeout
             // failures, so that result is a failure here too.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
@@ -52,13 +52,13 @@ namespace KBpAsinsBD
         /// Aborts the previous channel and replaces it; callers must log in again because the
         /// service contract requires a session.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
             ((IClientChannel)com)?.Abort();
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
-            var wrapper = new ServiceWrapper<IKBpAsinsWCF>(valueA, valueB);
+            var wrapper = new ServiceWrapper<IKBpAsinsWCF>(host, port);
             com = wrapper.Channel;
         }
 

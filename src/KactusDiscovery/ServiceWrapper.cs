@@ -3,7 +3,7 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds a WCF session channel of contract T for the server at valueA (host) and valueB (port):
+    /// Builds a WCF session channel of contract T for the server at host and port:
     /// net.tcp://{host}:{port}/{contract name}. The channel opens on its first call, so creating
     /// it does not contact the server.
     /// </summary>
@@ -11,10 +11,10 @@ namespace KactusDiscovery
     {
         public T Channel { get; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             var binding = new NetTcpBinding(SecurityMode.None);
-            var address = new EndpointAddress($"net.tcp://{valueA}:{valueB}/{typeof(T).Name}");
+            var address = new EndpointAddress($"net.tcp://{host}:{port}/{typeof(T).Name}");
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }
     }
