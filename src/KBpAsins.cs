@@ -58,8 +58,7 @@ namespace KBpAsinsBD
             g_host = host;
             g_port = port;
 
-            var wrapper = new ServiceWrapper<IKBpAsinsWCF>(host, port);
-            com = wrapper.Channel;
+            com = new ServiceWrapper<IKBpAsinsWCF>(host, port).Channel;
         }
 
         #region Implementation of IAppServer
@@ -118,9 +117,7 @@ namespace KBpAsinsBD
 
             object[] arrParams;
 
-            // The DBNull test is redundant after the replacement above but harmless; only an
-            // actual object[] passes through unwrapped.
-            if (!(Params is DBNull) && Params is object[])
+            if (Params is object[])
                 arrParams = (object[])Params;
             else
             {
@@ -316,10 +313,7 @@ namespace KBpAsinsBD
             {
                 g_data_in = p_data_in;
 
-                var arrIn = (object[])p_data_in;
-                int vIntRetorno;
-
-                vIntRetorno = com.ProgramLogin(arrIn, out var arrOut, out p_txtError);
+                int vIntRetorno = com.ProgramLogin((object[])p_data_in, out var arrOut, out p_txtError);
                 p_data_out = arrOut;
                 return vIntRetorno;
             }
@@ -440,8 +434,7 @@ namespace KBpAsinsBD
         {
             try
             {
-                var arrIN = (object[])pArrPrograma;
-                com.BuscarPathProgramaArreglo(arrIN, pStParams, pStTipUsua, pStCodUsua, out var arrOut);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out var arrOut);
                 pDataOUT = arrOut;
             }
             catch (FaultException ex)
@@ -466,9 +459,7 @@ namespace KBpAsinsBD
         {
             try
             {
-                var arrIN = (object[])pDataIN;
-                int vIntRetorno = com.GenerarRMT(arrIN);
-                return vIntRetorno;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -492,8 +483,7 @@ namespace KBpAsinsBD
         {
             try
             {
-                var arrIN = (object[])pDataIN;
-                com.AsignaEmpresa(arrIN);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -525,8 +515,7 @@ namespace KBpAsinsBD
         {
             try
             {
-                var arrIN = (object[])pDataIN;
-                int vIntRetorno = com.EjecutarSQL(arrIN, out var arrOut, out pStError);
+                int vIntRetorno = com.EjecutarSQL((object[])pDataIN, out var arrOut, out pStError);
                 pDataOUT = arrOut;
                 return vIntRetorno;
             }
@@ -537,10 +526,7 @@ namespace KBpAsinsBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                // The cast is repeated because the variable from the try block is out of scope
-                // here.
-                var arrIN = (object[])pDataIN;
-                int vIntRetorno = com.EjecutarSQL(arrIN, out var arrOut, out pStError);
+                int vIntRetorno = com.EjecutarSQL((object[])pDataIN, out var arrOut, out pStError);
                 pDataOUT = arrOut;
                 return vIntRetorno;
             }
